@@ -12,11 +12,11 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None }
     public enum CursorLockMode { None, Locked }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
     public enum TextAnchor { UpperLeft, MiddleCenter }
     public enum EventType { MouseDown = 0, Repaint = 7, Used = 12 }
 
