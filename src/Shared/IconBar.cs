@@ -98,8 +98,7 @@ namespace OnTogetherMods.Shared
         private static Rect SlotRect(string id)
         {
             int order = Icons[id].order;
-            int slot = Icons.Count(i => i.Key != id && Shown(i.Key)
-                                        && (i.Value.order < order || i.Value.order == order && string.CompareOrdinal(i.Key, id) < 0));
+            int slot = Icons.Count(i => i.Key != id && Shown(i.Key) && PanelStack.Before(i.Value.order, i.Key, order, id));
             return new Rect(Screen.width - Margin - Size - slot * (Size + Gap), Screen.height - Margin - Size, Size, Size);
         }
     }

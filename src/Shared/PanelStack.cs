@@ -39,14 +39,17 @@ namespace OnTogetherMods.Shared
 
         public static void End(Matrix4x4 old) => GUI.matrix = old;
 
+        /// <summary>Whether a panel or icon comes before another: lower order first, then by id.</summary>
+        internal static bool Before(int order, string id, int otherOrder, string otherId) =>
+            order < otherOrder || order == otherOrder && string.CompareOrdinal(id, otherId) < 0;
+
         /// <summary>The panel's rectangle, below the panels of lower order placed in the last frame.</summary>
         public static Rect Place(string id, int order, Vector2 size)
         {
             float y = Margin;
             foreach (var other in Panels)
             {
-                if (other.Key != id && other.Value.frame >= Time.frameCount - 1
-                    && (other.Value.order < order || other.Value.order == order && string.CompareOrdinal(other.Key, id) < 0))
+                if (other.Key != id && other.Value.frame >= Time.frameCount - 1 && Before(other.Value.order, other.Key, order, id))
                     y += other.Value.height + Gap;
             }
             Panels[id] = (order, size.y, Time.frameCount);
