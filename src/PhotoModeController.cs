@@ -67,7 +67,7 @@ namespace PhotoMode
         {
             // The result is read once into a local so a worker write in between can't be shown
             // twice or lost halfway.
-            String saveResult = _saveResult;
+            string saveResult = _saveResult;
             if (saveResult != null)
             {
                 _saveResult = null;
